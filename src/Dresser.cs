@@ -226,6 +226,8 @@ internal static class Dresser
     private static XData Load(string key)
     {
         if (cache.TryGetValue(key, out var cached)) return cached;
+        // Cached before reading, so a file that breaks off midway is not read again either.
+        cache[key] = null;
         var path = Path.Combine(Plugin.Dir, key + ".xacc");
         if (!File.Exists(path)) { cache[key] = null; return null; }
         var d = new XData();
