@@ -152,7 +152,6 @@ public class Shader : Object
 public class Material : Object
 {
     private readonly Dictionary<string, object> props = new();
-    private readonly HashSet<string> keywords = new();
 
     public Material(Shader s) { }
 
@@ -160,18 +159,15 @@ public class Material : Object
     {
         name = m.name;
         props = new(m.props);
-        keywords = new(m.keywords);
     }
 
     public void SetColor(string n, Color c) => props[n] = c;
     public void SetFloat(string n, float v) => props[n] = v;
     public void SetTexture(string n, Texture2D t) => props[n] = t;
-    public void EnableKeyword(string k) => keywords.Add(k);
+    public void EnableKeyword(string k) { }
     public bool HasProperty(string n) => props.ContainsKey(n);
     public Color GetColor(string n) => props.TryGetValue(n, out var v) ? (Color)v : default;
-    public float GetFloat(string n) => props.TryGetValue(n, out var v) ? (float)v : 0f;
     public Texture2D GetTexture(string n) => props.GetValueOrDefault(n) as Texture2D;
-    public bool IsKeywordEnabled(string k) => keywords.Contains(k);
 }
 
 public class Texture2D : Object
