@@ -170,8 +170,8 @@ internal static class Dresser
                     // A negative Submesh applies the recolour to every material slot.
                     if (rc.Submesh >= 0 && i != rc.Submesh) continue;
                     if (rc.Hide) { mats[i] = Invisible(); continue; }
-                    if (!string.IsNullOrEmpty(rc.Texture))
-                        mats[i].SetTexture("_BaseColorMap", Tex(d, rc.Texture));
+                    if (!string.IsNullOrEmpty(rc.Texture) && Tex(d, rc.Texture) is Texture2D tex)
+                        mats[i].SetTexture("_BaseColorMap", tex);
                     // A negative red channel marks the colour as unset.
                     if (rc.Color.r >= 0f)
                     {
@@ -401,10 +401,14 @@ internal static class Dresser
     private static Texture2D Tex(XData d, string file)
     {
         if (d.Textures.TryGetValue(file, out var t)) return t;
+        var path = Path.Combine(Plugin.Dir, file);
+        // A missing texture is cached as null and its slot keeps its own map, so the rest of the
+        // monster is still dressed.
+        if (!File.Exists(path)) { Plugin.Log.LogError(path + ": missing texture"); return d.Textures[file] = null; }
         // LoadImage resizes the texture to the image, so the 2×2 size only serves as a
         // placeholder.
         t = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = file };
-        t.LoadImage(File.ReadAllBytes(Path.Combine(Plugin.Dir, file)));
+        t.LoadImage(File.ReadAllBytes(path));
         // Uploads the mips and makes the texture non-readable, freeing its CPU copy.
         t.Apply(true, true);
         return d.Textures[file] = t;
