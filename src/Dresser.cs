@@ -226,13 +226,13 @@ internal static class Dresser
         // Cached before reading, so a file that breaks off midway is not read again either.
         cache[key] = null;
         var path = Path.Combine(Plugin.Dir, key + ".xacc");
-        if (!File.Exists(path)) { cache[key] = null; return null; }
+        if (!File.Exists(path)) return null;
         var d = new XData();
         using (var r = new BinaryReader(File.OpenRead(path)))
         {
             var magic = new string(r.ReadChars(4));
             // XAC1 files end after the recolours; only XAC2 carries the light list.
-            if (magic != "XAC1" && magic != "XAC2") { Plugin.Log.LogError(path + ": bad header"); cache[key] = null; return null; }
+            if (magic != "XAC1" && magic != "XAC2") { Plugin.Log.LogError(path + ": bad header"); return null; }
             d.Key = Str(r);
             int parts = r.ReadInt32();
             for (int i = 0; i < parts; i++)
